@@ -137,7 +137,7 @@ namespace RepoCraft
                 ready = true;
                 Logger.LogInfo("REPO Craft initialized");
             }
-            catch (Exception e) { harmony.UnpatchSelf(); Logger.LogError(e); }
+            catch (Exception e) { harmony.UnpatchAll(harmony.Id); Logger.LogError(e); }
         }
 
         void OnDestroy()
@@ -148,7 +148,7 @@ namespace RepoCraft
                 SceneManager.sceneLoaded -= OnScene;
                 PhotonNetwork.NetworkingClient.EventReceived -= OnEvent;
             }
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(harmony.Id);
             // The static is cleared only if it still points to this instance.
             if (self == this) self = null;
         }
