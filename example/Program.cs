@@ -36,7 +36,8 @@ foreach (string recipe in crafts)
     if (button < 0 || !GUI.drawn[button].enabled) Console.WriteLine("Craft " + recipe + ": " + (button < 0 ? "no such recipe" : "button disabled"));
     else Host.Click(button);
     Host.Frame();
-    Host.Print("After craft " + recipe, new[] { "Notice: " + GUI.drawn.First(c => c.kind == "Box").text }.Concat(StatsManager.instance.itemsPurchased.Select(p => "Purchased " + p.Key + ": " + p.Value)));
+    string key = Host.Items.FirstOrDefault(k => recipe.Split(' ').All(k.Split(' ').Contains)) ?? recipe;
+    Host.Print("After craft " + recipe, new[] { "Notice: " + GUI.drawn.First(c => c.kind == "Box").text, "Purchased " + key + ": " + StatsManager.instance.itemsPurchased.GetValueOrDefault(key) });
     if (room != null) Host.Print("Room properties", Host.Properties());
 }
 Host.Frame(KeyCode.Escape);

@@ -76,7 +76,7 @@ namespace UnityEngine
 
     public sealed class DefaultExecutionOrder : Attribute { public DefaultExecutionOrder(int order) { } }
 
-    public struct Vector2 { public float x, y; }
+    public struct Vector2 { }
 
     public struct Rect
     {
