@@ -26,16 +26,12 @@ if (room != null) PhotonNetwork.JoinRoom(room, 1, 2);
 Host.Extract(Host.Level(valuables.ToArray()));
 Host.Print("Level screen", Host.Screen());
 if (room != null) Host.Print("Room properties", Host.Properties());
-Host.Scene("Shop");
-Host.Frame(KeyCode.F7);
+Host.Shop();
 Host.Print("Shop screen after F7", Host.Screen());
 foreach (string recipe in crafts)
 {
-    Time.unscaledTime += 1;
-    int button = Host.CraftButton(recipe);
-    if (button < 0 || !GUI.drawn[button].enabled) Console.WriteLine("Craft " + recipe + ": " + (button < 0 ? "no such recipe" : "button disabled"));
-    else Host.Click(button);
-    Host.Frame();
+    string refused = Host.Craft(recipe);
+    if (refused != null) Console.WriteLine("Craft " + recipe + ": " + refused);
     string key = Host.Items.FirstOrDefault(k => recipe.Split(' ').All(k.Split(' ').Contains)) ?? recipe;
     Host.Print("After craft " + recipe, new[] { "Notice: " + GUI.drawn.First(c => c.kind == "Box").text, "Purchased " + key + ": " + StatsManager.instance.itemsPurchased.GetValueOrDefault(key) });
     if (room != null) Host.Print("Room properties", Host.Properties());
@@ -82,6 +78,13 @@ public static class Host
         RoundDirector.instance.dollarHaulList.Clear();
         SceneManager.LoadScene(level);
         Frame();
+    }
+
+    /// <summary>Loads the shop and presses F7.</summary>
+    public static void Shop()
+    {
+        Scene("Shop");
+        Frame(KeyCode.F7);
     }
 
     /// <summary>Loads a level with an extraction point whose area holds one valuable for each (name, dollars).</summary>
@@ -134,6 +137,22 @@ public static class Host
     {
         GUI.click = control;
         Frame();
+    }
+
+    /// <summary>
+    /// Moves time past the craft throttle, then clicks Craft in the recipe's row and draws the next
+    /// frame. Returns why it did not click, or null.
+    /// </summary>
+    public static string Craft(string recipe)
+    {
+        Time.unscaledTime += 1;
+        Frame();
+        int button = CraftButton(recipe);
+        if (button < 0) return "no such recipe";
+        if (!GUI.drawn[button].enabled) return "button disabled";
+        Click(button);
+        Frame();
+        return null;
     }
 
     /// <summary>The position of the Craft button in the row of the recipe with this name, or -1.</summary>

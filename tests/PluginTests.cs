@@ -38,19 +38,6 @@ public sealed class PluginTests : IDisposable
         plugin = null;
     }
 
-    static void Shop()
-    {
-        Host.Scene("Shop");
-        Host.Frame(KeyCode.F7);
-    }
-
-    static void Craft(string recipe)
-    {
-        Time.unscaledTime += 1;
-        Host.Click(Host.CraftButton(recipe));
-        Host.Frame();
-    }
-
     static int Purchased(string key) => StatsManager.instance.itemsPurchased.GetValueOrDefault(key, -1);
 
     public void Dispose()
@@ -83,7 +70,7 @@ public sealed class PluginTests : IDisposable
             File.WriteAllText(File_, bad);
             plugin = Host.Load(dir);
             Host.Extract(Host.Level(("Pan", 100)));
-            Shop();
+            Host.Shop();
             Assert.Contains("Label: Waiting for host / crafting suspended", Screen);
             Assert.Equal(bad, Materials);
             Unload();
@@ -153,7 +140,7 @@ public sealed class PluginTests : IDisposable
         Host.Scene("Level");
         Host.Frame(KeyCode.F7);
         Assert.DoesNotContain("TEAM CRAFTING", Screen);
-        Shop();
+        Host.Shop();
         Assert.Equal((CursorLockMode.None, true), (Cursor.lockState, Cursor.visible));
         Host.Frame();
         Assert.True(GameDirector.instance.inputDisabledUntil > Time.unscaledTime && PlayerController.instance.inputDisabledUntil > Time.unscaledTime);
@@ -180,8 +167,8 @@ public sealed class PluginTests : IDisposable
     public void Craft_TakesMaterialsAndAddsAPurchase()
     {
         Load("7,9,0,0,0,0,0");
-        Shop();
-        Craft("Frying Pan");
+        Host.Shop();
+        Assert.Null(Host.Craft("Frying Pan"));
         Assert.Equal("v1\t1\t0\t0\t0\t0\t0\t0\n", Materials);
         Assert.Equal((1, 1), (Purchased("Item Melee Frying Pan"), StatsManager.instance.itemsPurchasedTotal["Item Melee Frying Pan"]));
         Assert.Equal("Box: CRAFTED: Frying Pan - next truck delivery", Host.Screen().First());
@@ -192,19 +179,19 @@ public sealed class PluginTests : IDisposable
     {
         Load("60,90,0,0,0,0,0", "[Crafting]", "MaxCraftsPerShop = 1");
         Directory.CreateDirectory(File_ + ".tmp");
-        Shop();
-        Craft("Frying Pan");
+        Host.Shop();
+        Host.Craft("Frying Pan");
         Assert.Equal(-1, Purchased("Item Melee Frying Pan"));
         Assert.Contains("Scrap: 60  |  Metal: 90", Screen);
         Assert.Equal("v1\t60\t90\t0\t0\t0\t0\t0", Materials);
 
         Directory.Delete(File_ + ".tmp");
-        Craft("Frying Pan");
+        Host.Craft("Frying Pan");
         Assert.Equal(1, Purchased("Item Melee Frying Pan"));
         Assert.Contains("Remaining crafts this shop: 0", Screen);
         Assert.False(GUI.drawn[Host.CraftButton("Frying Pan")].enabled);
         Time.unscaledTime += 1;
-        Shop();
+        Host.Shop();
         Assert.True(GUI.drawn[Host.CraftButton("Frying Pan")].enabled);
     }
 
@@ -215,7 +202,7 @@ public sealed class PluginTests : IDisposable
             "[Recipes]", "ItemGunHandgun = 5,5", "ItemGunShotgun = 0,0,0,0,0,0,0", "ItemMeleeFryingPan = 1,1,0,0,0,0,0");
         Host.Extract(Host.Level(("Rock", 9999), ("Rock Pile", 10000)));
         Assert.Equal("v1\t60\t90\t60\t60\t63\t60\t60\n", Materials);
-        Shop();
+        Host.Shop();
         Assert.Contains("Label: Handgun\nLabel: Scrap:8  Metal:8  Circuit:4  Energy:3\n", Screen);
         Assert.Contains("Label: Shotgun\nLabel: Scrap:12  Metal:14  Circuit:5  Wood:2  Energy:5\n", Screen);
         Assert.Contains("Label: Frying Pan\nLabel: Scrap:1  Metal:1\nButton: Craft [disabled]", Screen);
@@ -224,7 +211,7 @@ public sealed class PluginTests : IDisposable
 
         Load(null, "[General]", "Enabled = false");
         Host.Extract(Host.Level(("Pan", 100)));
-        Shop();
+        Host.Shop();
         Assert.Equal(before, Materials);
         Assert.Empty(GUI.drawn);
     }
@@ -233,7 +220,7 @@ public sealed class PluginTests : IDisposable
     public void Unload_UnpatchesUnsubscribesAndFocusLossClosesTheMenu()
     {
         Load(Costs);
-        Shop();
+        Host.Shop();
         plugin.gameObject.SendMessage("OnApplicationFocus", false);
         Assert.Equal((CursorLockMode.Locked, false), (Cursor.lockState, Cursor.visible));
         Unload();
@@ -255,10 +242,10 @@ public sealed class PluginTests : IDisposable
         Assert.Equal("6,10,0,0,0,0,0", room["den.craft.stock.v1"]);
         string notice = (string)room["den.craft.notice.v1"];
         Assert.Matches("^[0-9a-f]{32}\\|Materials recovered: Metal \\+1$", notice);
-        Shop();
+        Host.Shop();
         string session = (string)room["den.craft.session.v1"];
         Assert.StartsWith("8191|4|8,8,4,0,0,3,0;", (string)room["den.craft.catalog.v1"]);
-        Craft("Frying Pan");
+        Host.Craft("Frying Pan");
         Assert.Equal(("0,1,0,0,0,0,0", session), ((string)room["den.craft.stock.v1"], (string)room["den.craft.session.v1"]));
         Assert.StartsWith("8191|3|", (string)room["den.craft.catalog.v1"]);
         Assert.EndsWith("|CRAFTED: Frying Pan - next truck delivery", (string)room["den.craft.notice.v1"]);
@@ -269,7 +256,7 @@ public sealed class PluginTests : IDisposable
     {
         PhotonNetwork.JoinRoom("R", 1, 2);
         Load("12,18,0,0,0,0,0");
-        Shop();
+        Host.Shop();
         string session = (string)PhotonNetwork.CurrentRoom.CustomProperties["den.craft.session.v1"], id = Guid.NewGuid().ToString("N");
         void Send(int sender, string s, object index, string request) => PhotonNetwork.NetworkingClient.Deliver(
             new EventData { Code = 187, Sender = sender, CustomData = new object[] { "den.craft.request.v1", s, index, request } });
@@ -290,7 +277,7 @@ public sealed class PluginTests : IDisposable
     {
         PhotonNetwork.JoinRoom("R", 2, 1);
         Load();
-        Shop();
+        Host.Shop();
         Assert.Contains("Label: Waiting for host / crafting suspended", Screen);
         PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "den.craft.session.v1", "s1" }, { "den.craft.stock.v1", Costs },
             { "den.craft.catalog.v1", "8191|2|" + string.Join(";", Enumerable.Repeat(Costs, 13)) }, { "den.craft.notice.v1", "n1|CRAFTED: Shotgun - next truck delivery" } });
@@ -299,7 +286,7 @@ public sealed class PluginTests : IDisposable
         Assert.Contains("Label: Scrap: 6  |  Metal: 9", Screen);
         Assert.Contains("Remaining crafts this shop: 2", Screen);
         Assert.Equal("Box: CRAFTED: Shotgun - next truck delivery", Host.Screen().First());
-        Craft("Frying Pan");
+        Host.Craft("Frying Pan");
         EventData sent = Assert.Single(PhotonNetwork.Sent);
         object[] request = (object[])sent.CustomData;
         Assert.Equal(((byte)187, 2), (sent.Code, sent.Sender));
@@ -320,7 +307,7 @@ public sealed class PluginTests : IDisposable
         PhotonNetwork.CurrentRoom.MasterClientId = 2;
         Host.Extract(Host.Level(("Pan", 100)));
         Assert.Null(Materials);
-        Shop();
+        Host.Shop();
         Assert.Contains("Label: Waiting for host / crafting suspended", Screen);
     }
 }
