@@ -61,10 +61,11 @@ namespace BepInEx.Configuration
         {
             TypeConverter converter = TypeDescriptor.GetConverter(typeof(T));
             ConfigEntry<T> entry = new ConfigEntry<T> { Value = defaultValue };
-            notes[(section, key)] = "## " + description + Environment.NewLine + "# Default value: " + converter.ConvertToInvariantString(defaultValue);
+            string initial = converter.ConvertToInvariantString(defaultValue);
+            notes[(section, key)] = "## " + description + Environment.NewLine + "# Default value: " + initial;
             if (!values.TryGetValue((section, key), out string text))
             {
-                values[(section, key)] = converter.ConvertToInvariantString(defaultValue);
+                values[(section, key)] = initial;
                 File.WriteAllLines(path, values.GroupBy(v => v.Key.section).SelectMany(g => new[] { "[" + g.Key + "]", "" }
                     .Concat(g.SelectMany(v => new[] { (notes.TryGetValue(v.Key, out string note) ? note + Environment.NewLine : "") + v.Key.key + " = " + v.Value, "" }))));
             }
