@@ -362,7 +362,7 @@ namespace RepoCraft
             int[] c = new int[Count];
             bool valid = p.Length == Count;
             for (int i = 0; valid && i < Count; i++) if (!int.TryParse(p[i], out c[i]) || c[i] < 0 || c[i] > 100000) valid = false;
-            return valid && c.Sum() > 0 ? c : recipes[index].Cost;
+            return valid && c.Sum() > 0 ? c : (int[])recipes[index].Cost.Clone();
         }
 
         /// <summary>
@@ -559,10 +559,11 @@ namespace RepoCraft
             if (!ready) return;
             string now = PhotonNetwork.InRoom ? PhotonNetwork.CurrentRoom.Name : "";
             // Joining, leaving or changing room resets the per-room state and starts a new session
-            // ID.
-            if (now != room || hadRoom != PhotonNetwork.InRoom) { room = now; hadRoom = PhotonNetwork.InRoom; requests.Clear(); lastPublished = ""; lastNotice = ""; originalMaster = PhotonNetwork.InRoom && PhotonNetwork.MasterClient != null ? PhotonNetwork.MasterClient.ActorNumber : 0; session = Guid.NewGuid().ToString("N"); }
-            // If the master client differs from the one seen on joining, crafting is blocked.
-            // Nothing shown here clears blocked, so a migrated host never writes the shared file.
+            // ID. It also clears blocked and reloads the file, which blocks again only if the file
+            // is bad.
+            if (now != room || hadRoom != PhotonNetwork.InRoom) { room = now; hadRoom = PhotonNetwork.InRoom; requests.Clear(); lastPublished = ""; lastNotice = ""; originalMaster = PhotonNetwork.InRoom && PhotonNetwork.MasterClient != null ? PhotonNetwork.MasterClient.ActorNumber : 0; session = Guid.NewGuid().ToString("N"); blocked = false; Load(); }
+            // If the master client differs from the one seen on joining, crafting is blocked, so
+            // a migrated host never writes the shared file while it stays in that room.
             if (PhotonNetwork.InRoom && PhotonNetwork.MasterClient != null && PhotonNetwork.MasterClient.ActorNumber != originalMaster) blocked = true;
             if (Input.GetKeyDown(KeyCode.F7)) SetMenu(!menu);
             if (menu && (!Shop || Input.GetKeyDown(KeyCode.Escape))) SetMenu(false);

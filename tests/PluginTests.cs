@@ -309,5 +309,9 @@ public sealed class PluginTests : IDisposable
         Assert.Null(Materials);
         Host.Shop();
         Assert.Contains("Label: Waiting for host / crafting suspended", Screen);
+
+        PhotonNetwork.LeaveRoom();
+        Host.Frame();
+        Assert.Contains("Label: Scrap: 0", Screen);
     }
 }
