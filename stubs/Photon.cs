@@ -32,11 +32,7 @@ namespace Photon.Realtime
             return true;
         }
 
-        public Player GetPlayer(int actorNumber, bool findMaster = false)
-        {
-            if (findMaster && actorNumber <= 0) actorNumber = MasterClientId;
-            return Players.GetValueOrDefault(actorNumber);
-        }
+        public Player GetPlayer(int actorNumber, bool findMaster = false) { return Players.GetValueOrDefault(actorNumber); }
     }
 
     public class LoadBalancingClient
