@@ -60,7 +60,7 @@ namespace RepoCraft
         /// Index 0 (Scrap) is never bound. It has no keyword list because Classify uses it as the
         /// fallback.
         /// </summary>
-        readonly ConfigEntry<string>[] keywords = new ConfigEntry<string>[7];
+        readonly ConfigEntry<string>[] keywords = new ConfigEntry<string>[Count];
         /// <summary>
         /// The size must equal recipes.Length, since it is indexed per recipe.
         /// </summary>
@@ -453,8 +453,7 @@ namespace RepoCraft
             string stockText = string.Join(",", stock), catalog = AvailableMask() + "|" + Math.Max(0, Mathf.Clamp(maxCrafts.Value, 0, 50) - crafts) + "|" + CostsWire();
             string source = session + "|" + stockText + "|" + catalog;
             if (source == lastPublished) return;
-            Room room = PhotonNetwork.CurrentRoom;
-            if (room.SetCustomProperties(new Hashtable { { SessionKey, session }, { StockKey, stockText }, { CatalogKey, catalog } }))
+            if (PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { SessionKey, session }, { StockKey, stockText }, { CatalogKey, catalog } }))
                 lastPublished = source;
         }
 
@@ -509,7 +508,7 @@ namespace RepoCraft
             // A request is accepted only if it has the right tag, the current session, an index in
             // range, a GUID in "N" format, and a sender still in the room. Each sender:GUID pair
             // is handled once. The set is capped at 5000 and cleared on scene or room change.
-            if (p == null || p.Length != 4 || !object.Equals(p[0], Wire) || !object.Equals(p[1], session) || !(p[2] is int index) || index < 0 || index >= recipes.Length || !(p[3] is string request) || !Guid.TryParseExact(request, "N", out Guid ignored) || PhotonNetwork.CurrentRoom.GetPlayer(e.Sender, false) == null || requests.Count >= 5000 || !requests.Add(e.Sender.ToString() + ":" + request)) return;
+            if (p == null || p.Length != 4 || !object.Equals(p[0], Wire) || !object.Equals(p[1], session) || !(p[2] is int index) || index < 0 || index >= recipes.Length || !(p[3] is string request) || !Guid.TryParseExact(request, "N", out _) || PhotonNetwork.CurrentRoom.GetPlayer(e.Sender, false) == null || requests.Count >= 5000 || !requests.Add(e.Sender.ToString() + ":" + request)) return;
             try { Craft(index); }
             catch (Exception ex) { Logger.LogError(ex); }
         }
