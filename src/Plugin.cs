@@ -50,7 +50,7 @@ namespace RepoCraft
         };
 
         const string StockKey = "den.craft.stock.v1", CatalogKey = "den.craft.catalog.v1", SessionKey = "den.craft.session.v1", MessageKey = "den.craft.notice.v1";
-        const string Wire = "den.craft.request.v1";
+        const string RequestTag = "den.craft.request.v1";
         const byte CraftEvent = 187;
         const int Count = 7;
         static Plugin self;
@@ -470,11 +470,11 @@ namespace RepoCraft
             if (Host) return CanHost;
             if (!PhotonNetwork.InRoom) return false;
             Hashtable p = PhotonNetwork.CurrentRoom.CustomProperties;
-            if (!p.TryGetValue(StockKey, out object rawStock) || !(rawStock is string stockText) || !p.TryGetValue(CatalogKey, out object rawCatalog) || !(rawCatalog is string wire)) return false;
+            if (!p.TryGetValue(StockKey, out object rawStock) || !(rawStock is string stockText) || !p.TryGetValue(CatalogKey, out object rawCatalog) || !(rawCatalog is string catalog)) return false;
             string[] ss = stockText.Split(',');
             if (ss.Length != Count) return false;
             for (int i = 0; i < Count; i++) if (!int.TryParse(ss[i], out quantities[i]) || quantities[i] < 0 || quantities[i] > 1000000) return false;
-            string[] w = wire.Split('|');
+            string[] w = catalog.Split('|');
             if (w.Length != 3 || !int.TryParse(w[0], out mask) || !int.TryParse(w[1], out left) || left < 0 || left > 50) return false;
             string[] costWire = w[2].Split(';');
             if (costWire.Length != recipes.Length) return false;
@@ -497,7 +497,7 @@ namespace RepoCraft
             nextRequest = Time.unscaledTime + 0.5f;
             if (Host) { Craft(i); return; }
             if (!PhotonNetwork.InRoom || !PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(SessionKey, out object raw) || !(raw is string current)) return;
-            PhotonNetwork.RaiseEvent(CraftEvent, new object[] { Wire, current, i, Guid.NewGuid().ToString("N") },
+            PhotonNetwork.RaiseEvent(CraftEvent, new object[] { RequestTag, current, i, Guid.NewGuid().ToString("N") },
                 new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient }, SendOptions.SendReliable);
         }
 
@@ -508,7 +508,7 @@ namespace RepoCraft
             // A request is accepted only if it has the right tag, the current session, an index in
             // range, a GUID in "N" format, and a sender still in the room. Each sender:GUID pair
             // is handled once. The set is capped at 5000 and cleared on scene or room change.
-            if (p == null || p.Length != 4 || !object.Equals(p[0], Wire) || !object.Equals(p[1], session) || !(p[2] is int index) || index < 0 || index >= recipes.Length || !(p[3] is string request) || !Guid.TryParseExact(request, "N", out _) || PhotonNetwork.CurrentRoom.GetPlayer(e.Sender, false) == null || requests.Count >= 5000 || !requests.Add(e.Sender.ToString() + ":" + request)) return;
+            if (p == null || p.Length != 4 || !object.Equals(p[0], RequestTag) || !object.Equals(p[1], session) || !(p[2] is int index) || index < 0 || index >= recipes.Length || !(p[3] is string request) || !Guid.TryParseExact(request, "N", out _) || PhotonNetwork.CurrentRoom.GetPlayer(e.Sender, false) == null || requests.Count >= 5000 || !requests.Add(e.Sender.ToString() + ":" + request)) return;
             try { Craft(index); }
             catch (Exception ex) { Logger.LogError(ex); }
         }
