@@ -18,14 +18,14 @@ public sealed class PluginTests : IDisposable
     const string Costs = "6,9,0,0,0,0,0";
     readonly string dir = Path.Combine(Path.GetTempPath(), "craft-" + Guid.NewGuid().ToString("N"));
     Plugin plugin;
-    string File_ => Path.Combine(dir, "den.repo.craft.shared.tsv");
-    string Materials => File.Exists(File_) ? File.ReadAllText(File_) : null;
+    string MaterialsPath => Path.Combine(dir, "den.repo.craft.shared.tsv");
+    string Materials => File.Exists(MaterialsPath) ? File.ReadAllText(MaterialsPath) : null;
     string Screen => string.Join("\n", Host.Screen());
 
     Plugin Load(string stock = null, params string[] cfg)
     {
         Directory.CreateDirectory(dir);
-        if (stock != null) File.WriteAllText(File_, "v1\t" + stock.Replace(",", "\t"));
+        if (stock != null) File.WriteAllText(MaterialsPath, "v1\t" + stock.Replace(",", "\t"));
         File.WriteAllLines(Path.Combine(dir, "den.repo.craft.cfg"), cfg);
         plugin = Host.Load(dir);
         Host.Frame();
@@ -67,7 +67,7 @@ public sealed class PluginTests : IDisposable
         foreach (string bad in new[] { "v2\t6\t9\t0\t0\t0\t0\t0", "v1\t6\t9", "v1\t6\t9\t0\t0\t0\t0\tx", "v1\t-1\t9\t0\t0\t0\t0\t0" })
         {
             Directory.CreateDirectory(dir);
-            File.WriteAllText(File_, bad);
+            File.WriteAllText(MaterialsPath, bad);
             plugin = Host.Load(dir);
             Host.Extract(Host.Level(("Pan", 100)));
             Host.Shop();
@@ -83,7 +83,7 @@ public sealed class PluginTests : IDisposable
         Load("0,0,0,0,0,0,0");
         Host.Extract(Host.Level(("Metal Pipe", 3000), ("Glass Vase", 12000), ("Rock", 500)));
         Assert.Equal("v1\t1\t1\t0\t2\t0\t0\t0\n", Materials);
-        Assert.Equal("v1\t0\t0\t0\t0\t0\t0\t0", File.ReadAllText(File_ + ".bak"));
+        Assert.Equal("v1\t0\t0\t0\t0\t0\t0\t0", File.ReadAllText(MaterialsPath + ".bak"));
         Assert.Equal("Box: Materials recovered: Scrap +1  Metal +1  Glass +2", Host.Screen().First());
     }
 
@@ -178,14 +178,14 @@ public sealed class PluginTests : IDisposable
     public void Craft_StopsAtTheShopLimitAndRollsBackAFailedSave()
     {
         Load("60,90,0,0,0,0,0", "[Crafting]", "MaxCraftsPerShop = 1");
-        Directory.CreateDirectory(File_ + ".tmp");
+        Directory.CreateDirectory(MaterialsPath + ".tmp");
         Host.Shop();
         Host.Craft("Frying Pan");
         Assert.Equal(-1, Purchased("Item Melee Frying Pan"));
         Assert.Contains("Scrap: 60  |  Metal: 90", Screen);
         Assert.Equal("v1\t60\t90\t0\t0\t0\t0\t0", Materials);
 
-        Directory.Delete(File_ + ".tmp");
+        Directory.Delete(MaterialsPath + ".tmp");
         Host.Craft("Frying Pan");
         Assert.Equal(1, Purchased("Item Melee Frying Pan"));
         Assert.Contains("Remaining crafts this shop: 0", Screen);
